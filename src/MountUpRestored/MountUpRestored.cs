@@ -2,10 +2,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using Jotunn.Configs;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
-using Jotunn.Utils;
-using Service;
 using UnityEngine;
 using System;
 using System.Collections.Generic;
@@ -14,11 +11,8 @@ using Jotunn;
 using BepInEx.Bootstrap;
 using UnityEngine.UI;
 using System.Reflection.Emit;
-using ServerSync;
-using Gui;
 using System.Collections;
 using Debug = UnityEngine.Debug;
-using TS;
 using HarmonyLib;
 
 namespace MountUp
