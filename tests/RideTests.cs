@@ -59,7 +59,11 @@ public class RideTests
     {
         GameObject prefab = ZNetScene.instance.GetPrefab("Boar");
         Assert.Equal("Boar", prefab.GetComponent<Mountable_L>().Type);
-        Humanoid boar = World.Spawn("Boar");
+        Setup.adjustCustom.Value = true;
+        (Humanoid boar, Player player) = World.Ride("Boar");
+        try { player.Update(); }
+        finally { Setup.adjustCustom.Value = false; }
+        Assert.Equal("Please reload this creature to Modify Mounting", player.m_lastMessage);
         Sadle sadle = World.Saddle(boar);
         Assert.Equal(90f, sadle.GetMaxStamina());
         Assert.Equal("Spine", sadle.transform.parent.name);
