@@ -279,7 +279,7 @@ public class BaseAI : MonoBehaviour
 {
     public Character m_character;
 
-    private void Awake() => m_character = GetComponent<Character>();
+    protected void Awake() => m_character = GetComponent<Character>();
 
     // The stand-in world's ground is flat at height 0.
     public bool GetSolidHeight(Vector3 p, float offset, float range, out float height)
