@@ -28,7 +28,8 @@ public class StartTests
         var t1 = ItemManager.Instance.GetItem("SaddleT1").ItemConfig;
         Assert.Equal(("piece_workbench", 1), (t1.CraftingStation, t1.MinStationLevel));
         Assert.Equal("LeatherScraps:6 DeerHide:4 HardAntler:2 Dandelion:10", string.Join(" ", t1.Requirements.Select(r => r.Item + ":" + r.Amount)));
-        Assert.Equal(("piece_artisanstation", 2), (ItemManager.Instance.GetItem("SaddleT8").ItemConfig.CraftingStation, ItemManager.Instance.GetItem("SaddleT8").ItemConfig.MinStationLevel));
+        var t8 = ItemManager.Instance.GetItem("SaddleT8").ItemConfig;
+        Assert.Equal(("piece_artisanstation", 2), (t8.CraftingStation, t8.MinStationLevel));
 
         GameObject deer = PrefabManager.Instance.GetPrefab("Deer");
         Assert.Equal("Deer", deer.GetComponent<Mountable>().Type);

@@ -190,13 +190,13 @@ namespace MountUp
             tieredSaddlePrefabs[0] = loxSaddle;
             for (int tier = 1; tier < tieredSaddlePrefabs.Length; tier++)
             {
-                string[] recipe = saddleRecipes[tier - 1];
+                string[][] recipe = saddleRecipes[tier - 1].Select(r => r.Split(':')).ToArray();
                 ItemConfig config = new()
                 {
                     Name = "Saddle T" + tier,
-                    CraftingStation = recipe[0].Split(':')[0],
-                    MinStationLevel = int.Parse(recipe[0].Split(':')[1]),
-                    Requirements = recipe.Skip(1).Select(r => new RequirementConfig(r.Split(':')[0], int.Parse(r.Split(':')[1]))).ToArray(),
+                    CraftingStation = recipe[0][0],
+                    MinStationLevel = int.Parse(recipe[0][1]),
+                    Requirements = recipe.Skip(1).Select(r => new RequirementConfig(r[0], int.Parse(r[1]))).ToArray(),
                 };
                 ItemManager.Instance.AddItem(new CustomItem("SaddleT" + tier, "SaddleLox", config));
                 tieredSaddlePrefabs[tier] = new GameObject("SaddleT" + tier);
