@@ -107,6 +107,12 @@ public class PatchTests
         Mountable mountable = flyer.GetComponent<Mountable>();
         mountable.setattacks(flyer);
         Assert.Equal(new[] { 1, 0, 1, 0 }, mountable.attackorder);
+
+        (Humanoid plain, Player plainRider) = World.Ride("Deer");
+        Object.Destroy(plain.GetComponent<Mountable>());
+        plain.m_inventory.m_inventory.Add(bite);
+        Controls(plainRider, secondaryAttack: true);
+        Assert.Same(bite, plain.m_currentAttack);
     }
 
     [Fact]

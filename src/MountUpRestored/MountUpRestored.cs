@@ -642,7 +642,7 @@ namespace MountUp
                                 itemOrder = customMount.attackorder[(secondaryAttack || block ? 1 : 0) + (isFlying ? 2 : 0)];
                             }
                             else
-                                itemOrder = (secondaryAttack || block ? 1 : 0);
+                                itemOrder = (secondaryAttack || block) && character.m_inventory.m_inventory.Count > 1 ? 1 : 0;
                             character.EquipItem(character.m_inventory.m_inventory[itemOrder], false);
                         }
                             character.StartAttack((Character)null,false);
