@@ -24,9 +24,7 @@ public class CfgPackage
 		} else {
 			Setup.logger.LogWarning("Already Packed List");
 		}
-		ZPackage zpackage = new();
-		zpackage = zpack;
-		return zpackage;
+		return zpack;
 	}
 
 	public ZPackage Pack()

@@ -300,7 +300,7 @@ public class Mountable : MonoBehaviour {
 	public void reduceflyingStamina(float dt)
 	{
 		Character character = base.gameObject.GetComponent<Character>();
-		if (!(bool)(UnityEngine.Object)character || !character.m_flying)
+		if (!character || !character.m_flying)
 			return;
 		float stamina = saddle.GetComponent<Sadle>().GetStamina();
 		saddle.GetComponent<Sadle>().SetStamina(stamina - dt * flyStaminaDrain);
@@ -311,7 +311,7 @@ public class Mountable : MonoBehaviour {
 		if (mountPoint == null) Debug.Log("mountPoint null");
 		if (saddle == null) Debug.Log("saddle null");
 
-		if ((bool)mountPoint)
+		if (mountPoint)
 		{
 			mountPoint.transform.position -= mountPoint.transform.rotation * (MountUp.lossyfactor * (saddle.transform.lossyScale.z - 1) * Vector3.forward);
 		}

@@ -32,7 +32,6 @@ namespace MountUp
             saddlePos = new Vector3(mount.saddlePos[0], mount.saddlePos[1], mount.saddlePos[2]);
             saddleScale = new Vector3(mount.saddleScale[0], mount.saddleScale[1], mount.saddleScale[2]);
             saddleRotation = new Vector3(mount.saddleRotation[0], mount.saddleRotation[1], mount.saddleRotation[2]);
-            customSaddle = mount.customSaddle;
         }
         public Mount() { }
     }
