@@ -28,17 +28,17 @@ namespace MountUp
         {
             if (__instance.m_baseEnableObject)
             {
-                var character = __instance.m_baseEnableObject.GetComponent<Mountable>();
-                if (character)
+                var mountable = __instance.m_baseEnableObject.GetComponent<Mountable>();
+                if (mountable)
                 {
-                    character.ResetMountPoint();
+                    mountable.ResetMountPoint();
 
                 }
             }
         }
         [HarmonyPatch(typeof(ZNetScene), "Shutdown")]
         [HarmonyPostfix]
-        static void Postfix()
+        static void ZNetSceneShutdown_Patch()
         {
 
             Debug.Log("Reseting Mounts");
@@ -222,7 +222,7 @@ namespace MountUp
             }
 
             var change=false;
-            var change2 = false;
+            var angleChange = false;
             if (ZInput.instance!=null && Setup.adjustCustomModeSwitch.Value.IsDown())
             {
                 adjustMode = (AdjustMode)(((int)adjustMode + 1) % Enum.GetValues(typeof(AdjustMode)).Length);
@@ -256,7 +256,7 @@ namespace MountUp
                         EditModeTitle.text = "Adjust Mode: Rotation";
                         commandDisplay.text = CommandStringRot;
                         keyDisplay.text = keyString;
-                        change2 = true;
+                        angleChange = true;
                         break;
                     default:
                         message = "Adjust Mode: Unknown (error)";
@@ -312,38 +312,38 @@ namespace MountUp
                 return;
 
 
-            float num = 1;
+            float step = 1;
             if (Input.GetKey(KeyCode.RightControl))
-                num *= 0.5f;
+                step *= 0.5f;
             if (Input.GetKey(KeyCode.RightShift))
-                num *= 0.10f;
+                step *= 0.10f;
             if (Input.GetKey(KeyCode.RightAlt))
-                num *= 0.05f;
+                step *= 0.05f;
 
             var current = MAIN_adjust_this.localPosition;
-            var current2 = MAIN_adjust_this.localEulerAngles;
+            var currentAngles = MAIN_adjust_this.localEulerAngles;
 
             if (adjustMode != AdjustMode.Rotation)
             {
                 if (Input.GetKeyDown(KeyCode.RightArrow))
-                    MAIN_adjust_this.position += MAIN_adjust_this.rotation * (num * Vector3.right);
+                    MAIN_adjust_this.position += MAIN_adjust_this.rotation * (step * Vector3.right);
                 if (Input.GetKeyDown(KeyCode.LeftArrow))
-                    MAIN_adjust_this.position -= MAIN_adjust_this.rotation * (num * Vector3.right);
+                    MAIN_adjust_this.position -= MAIN_adjust_this.rotation * (step * Vector3.right);
                 if (Input.GetKeyDown(KeyCode.UpArrow))
-                    MAIN_adjust_this.position += MAIN_adjust_this.rotation * (num * Vector3.forward);
+                    MAIN_adjust_this.position += MAIN_adjust_this.rotation * (step * Vector3.forward);
                 if (Input.GetKeyDown(KeyCode.DownArrow))
-                    MAIN_adjust_this.position -= MAIN_adjust_this.rotation * (num * Vector3.forward);
+                    MAIN_adjust_this.position -= MAIN_adjust_this.rotation * (step * Vector3.forward);
                 if (Input.GetKeyDown(KeyCode.PageUp))
-                    MAIN_adjust_this.position += MAIN_adjust_this.rotation * (num * Vector3.up);
+                    MAIN_adjust_this.position += MAIN_adjust_this.rotation * (step * Vector3.up);
                 if (Input.GetKeyDown(KeyCode.PageDown))
-                    MAIN_adjust_this.position -= MAIN_adjust_this.rotation * (num * Vector3.up);
+                    MAIN_adjust_this.position -= MAIN_adjust_this.rotation * (step * Vector3.up);
             }
             else
             {
-                num*=20;
-                if (rotateTransform(MAIN_adjust_this, num))
+                step*=20;
+                if (rotateTransform(MAIN_adjust_this, step))
                     if (seconday_to_sync != null)
-                        rotateTransform(seconday_to_sync, num);
+                        rotateTransform(seconday_to_sync, step);
             }
             if (Vector3.Distance(MAIN_adjust_this.position, seconday_to_sync.position) > 2.5f)
             {
@@ -369,7 +369,7 @@ namespace MountUp
                     m.saddlePos += difference;
             }
             else
-            if (MAIN_adjust_this.localEulerAngles != current2 || change2)
+            if (MAIN_adjust_this.localEulerAngles != currentAngles || angleChange)
             {
                 
                 if (Setup.customMounts.TryGetValue(mountName, out Mount m))
@@ -389,39 +389,39 @@ namespace MountUp
             } 
 
         }
-        private static bool rotateTransform(Transform transform, float num)
+        private static bool rotateTransform(Transform transform, float step)
         {
             var wasChanged=false;
             if (Input.GetKeyDown(KeyCode.RightArrow))
             {
-                transform.Rotate(-num * Vector3.forward);
+                transform.Rotate(-step * Vector3.forward);
                 wasChanged = true;
             }
             if (Input.GetKeyDown(KeyCode.LeftArrow))
             {
-                transform.Rotate(num * Vector3.forward);
+                transform.Rotate(step * Vector3.forward);
                 wasChanged = true;
             }
             if (Input.GetKeyDown(KeyCode.UpArrow))
             {
-                transform.Rotate(num * Vector3.right);
+                transform.Rotate(step * Vector3.right);
                 wasChanged = true;
             }
             if (Input.GetKeyDown(KeyCode.DownArrow))
             {
 
-                transform.Rotate(-num * Vector3.right);
+                transform.Rotate(-step * Vector3.right);
                 wasChanged = true;
             }
             if (Input.GetKeyDown(KeyCode.PageUp))
             {
 
-                transform.Rotate(num * Vector3.up);
+                transform.Rotate(step * Vector3.up);
                 wasChanged = true;
             }
             if (Input.GetKeyDown(KeyCode.PageDown))
             {
-                transform.Rotate(-num * Vector3.up);
+                transform.Rotate(-step * Vector3.up);
                 wasChanged = true;
             }
             return wasChanged;
@@ -479,12 +479,11 @@ namespace MountUp
         [HarmonyPostfix]
         static void PlayerUpdateTeleport_Patch(ref bool ___m_teleporting, ref float ___m_teleportTimer, ref Vector3 ___m_teleportTargetPos, ref Quaternion ___m_teleportTargetRot, Player __instance)
         {
-            if (Setup.teleportMounts.Value && ___m_teleporting && (double)___m_teleportTimer > 2.0)
+            if (Setup.teleportMounts.Value && ___m_teleporting && ___m_teleportTimer > 2f)
             {
                 Sadle sadle = __instance.m_doodadController as Sadle;
                 if (sadle != null)
                 {
-                    Vector3 vector3 = __instance.m_teleportTargetRot * Vector3.forward;
                     sadle.GetCharacter().transform.position = __instance.m_teleportTargetPos;
                     sadle.GetCharacter().transform.rotation = __instance.m_teleportTargetRot;
                     sadle.GetCharacter().m_body.velocity = Vector3.zero;
@@ -548,36 +547,36 @@ namespace MountUp
             {
                 return;
             }
-            Mountable component = character.GetComponent<Mountable>();
-            float num = __instance.GetStamina();
-            if (component != null && __instance.HaveValidUser() && character.m_flying)
+            Mountable mountable = character.GetComponent<Mountable>();
+            float stamina = __instance.GetStamina();
+            if (mountable != null && __instance.HaveValidUser() && character.m_flying)
             {
-                float num2 = num - dt * component.getFlyStaminaDrain();
-                if (num2 < 0f)
+                float flyStamina = stamina - dt * mountable.getFlyStaminaDrain();
+                if (flyStamina < 0f)
                 {
                     character.Land();
-                    num2 = 0f;
+                    flyStamina = 0f;
                 }
 
-                __instance.SetStamina(num2);
+                __instance.SetStamina(flyStamina);
             }
             if ((__instance.m_staminaRegenTimer > 0f) || character.InAttack() || !character.IsSwimming() || __instance.m_swimStaminaDrain > 0)
             {
                 return;
             }
             float maxStamina = __instance.GetMaxStamina();
-            if (num >= maxStamina && num <= maxStamina)
+            if (stamina == maxStamina)
             {
                 return;
             }
-            float num3 = __instance.m_tambable.IsHungry() ? __instance.m_staminaRegenHungry : __instance.m_staminaRegen;
-            float num4 = num3 + (1f - num / maxStamina) * num3;
-            num += num4 * dt;
-            if (num > maxStamina)
+            float regen = __instance.m_tambable.IsHungry() ? __instance.m_staminaRegenHungry : __instance.m_staminaRegen;
+            float regenRate = regen + (1f - stamina / maxStamina) * regen;
+            stamina += regenRate * dt;
+            if (stamina > maxStamina)
             {
-                num = maxStamina;
+                stamina = maxStamina;
             }
-            __instance.SetStamina(num);
+            __instance.SetStamina(stamina);
         }
 
         [HarmonyPatch(typeof(Player), nameof(Player.SetControls))]
@@ -588,8 +587,7 @@ namespace MountUp
             {
                 return;
             }
-            var doodadController = __instance.m_doodadController;
-            Sadle sadle = (Sadle)doodadController;
+            Sadle sadle = (Sadle)__instance.m_doodadController;
             if (sadle == null)
             {
                 return;
@@ -645,7 +643,7 @@ namespace MountUp
                                 itemOrder = (secondaryAttack || block) && character.m_inventory.m_inventory.Count > 1 ? 1 : 0;
                             character.EquipItem(character.m_inventory.m_inventory[itemOrder], false);
                         }
-                            character.StartAttack((Character)null,false);
+                            character.StartAttack(null,false);
                     }
                 attack = false;
                 secondaryAttack = false;
@@ -673,35 +671,34 @@ namespace MountUp
         [HarmonyTranspiler]
         private static IEnumerable<CodeInstruction> SadleUpdateRiding_Transpile(IEnumerable<CodeInstruction> instructions)
         {
-            bool Ldfld = false;
+            bool foundLdfld = false;
             bool foundCall = false;
             bool executed = false;
             foreach (CodeInstruction instruction in instructions)
             {
-                if (!executed && !Ldfld && instruction.opcode == OpCodes.Ldfld)
+                if (!executed && !foundLdfld && instruction.opcode == OpCodes.Ldfld)
                 {
-                    Ldfld = true;
+                    foundLdfld = true;
                     yield return instruction;
                 }
-                else if (!executed && Ldfld && !foundCall && instruction.opcode == OpCodes.Callvirt)
+                else if (!executed && foundLdfld && !foundCall && instruction.opcode == OpCodes.Callvirt)
                 {
                     foundCall = true;
                     yield return instruction;
                 }
-                else if (!executed && Ldfld && foundCall && instruction.opcode == OpCodes.Brfalse)
+                else if (!executed && foundLdfld && foundCall && instruction.opcode == OpCodes.Brfalse)
                 {
                     executed = true;
-                    var jumpcall = instruction;
                     yield return instruction;
                     yield return new CodeInstruction(OpCodes.Ldarg_0);
                     yield return CodeInstruction.LoadField(typeof(Sadle), "m_swimStaminaDrain");
                     yield return CodeInstruction.Call(typeof(MountUp), nameof(HasSwimDrain));
-                    yield return jumpcall;
+                    yield return instruction;
 
                 }
                 else
                 {
-                    Ldfld = false;
+                    foundLdfld = false;
                     foundCall = false;
                     yield return instruction;
                 }
@@ -711,7 +708,7 @@ namespace MountUp
 
         [HarmonyPrefix]
         [HarmonyPatch(typeof(Character), nameof(Character.GetSlideAngle))]
-        static bool CharacterGetSlideAngle_PostPatch(Character __instance, ref float __result)
+        static bool CharacterGetSlideAngle_Patch(Character __instance, ref float __result)
         {
             if (__instance.IsPlayer())
             {
